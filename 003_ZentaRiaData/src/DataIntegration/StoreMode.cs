@@ -1,0 +1,12 @@
+namespace ZentaRia.Data.DataIntegration
+{
+    /// <summary>
+    /// Direction in which values move between an object and the store.
+    /// </summary>
+    public enum StoreMode
+    {
+        TwoWays = 0,
+        ReadOnly = 1,
+        WriteOnly = 2
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using ZentaRia.Data.DataIntegration.Converters;
+
+namespace ZentaRia.Data.DataIntegration
+{
+  internal static class Utility
+  {
+    /// <summary>
+    /// Keyed by full type name and never cleared. A type without a parameterless constructor is
+    /// cached as null. The dictionary is not synchronized.
+    /// </summary>
+    static Dictionary<string, IValueConverter> _converters = new Dictionary<string, IValueConverter>();
+
+    public static IValueConverter GetConverter(Type type)
+    {
+      if (type == null)
+        return null;
+      if (!_converters.ContainsKey(type.FullName))
+      {
+        BindingFlags privateInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        // Non-public constructors are accepted as well.
+        ConstructorInfo ctorInfo = type.GetConstructor(privateInstance, null, new Type[0], null);
+        if (ctorInfo == null)
+        {
+          _converters.Add(type.FullName, null);
+        }
+        else
+        {
+          object converter = ctorInfo.Invoke(new object[] { });
+          // The cast throws if the type does not implement IValueConverter, and in that case
+          // nothing is cached.
+          _converters.Add(type.FullName, (IValueConverter)converter);
+        }
+      }
+
+      return _converters[type.FullName];
+    }
+  }
+
+}
