@@ -73,8 +73,8 @@ namespace ZentaRia.Data.DataIntegration
                 foreach (PropertyInfo p in t.GetProperties())
                 {
                     propertyAtt = p.GetCustomAttributes(true).FirstOrDefault(att => att is IntegrationPropertyAttribute) as IntegrationPropertyAttribute;
-                    // ReadOnly properties are only loaded, never sent back.
-                    if (propertyAtt != null && propertyAtt.Mode != StoreMode.ReadOnly)
+                    // ReadOnly properties are only loaded, never sent back; None ones neither.
+                    if (propertyAtt != null && propertyAtt.Mode != StoreMode.ReadOnly && propertyAtt.Mode != StoreMode.None)
                     {
                         // With no FieldName given, the name comes from the property name. For
                         // example, ConfigurationId becomes configuration_id.
@@ -268,8 +268,8 @@ namespace ZentaRia.Data.DataIntegration
             foreach (PropertyInfo p in type.GetProperties())
             {
                 propertyAtt = p.GetCustomAttributes(true).FirstOrDefault(att => att is IntegrationPropertyAttribute) as IntegrationPropertyAttribute;
-                // WriteOnly properties are sent on save but never loaded.
-                if (propertyAtt != null && propertyAtt.Mode != StoreMode.WriteOnly)
+                // WriteOnly properties are sent on save but never loaded; None ones neither.
+                if (propertyAtt != null && propertyAtt.Mode != StoreMode.WriteOnly && propertyAtt.Mode != StoreMode.None)
                 {
                     fieldName = string.IsNullOrEmpty(propertyAtt.FieldName) ? GenerateFieldName(p.Name) : propertyAtt.FieldName;
                     propertyType = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
@@ -347,7 +347,7 @@ namespace ZentaRia.Data.DataIntegration
             foreach (PropertyInfo p in type.GetProperties())
             {
                 propertyAtt = p.GetCustomAttributes(true).FirstOrDefault(att => att is DictionaryPropertyAttribute) as DictionaryPropertyAttribute;
-                if (propertyAtt != null && propertyAtt.Mode != StoreMode.ReadOnly)
+                if (propertyAtt != null && propertyAtt.Mode != StoreMode.ReadOnly && propertyAtt.Mode != StoreMode.None)
                 {
                     value = p.GetValue(this, null);
                     if (propertyAtt.ValueConverter != null)
@@ -391,7 +391,7 @@ namespace ZentaRia.Data.DataIntegration
             foreach (PropertyInfo p in type.GetProperties())
             {
                 propertyAtt = p.GetCustomAttributes(true).FirstOrDefault(att => att is DictionaryPropertyAttribute) as DictionaryPropertyAttribute;
-                if (propertyAtt != null && propertyAtt.Mode != StoreMode.WriteOnly)
+                if (propertyAtt != null && propertyAtt.Mode != StoreMode.WriteOnly && propertyAtt.Mode != StoreMode.None)
                 {
                     propertyType = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
 

@@ -7,6 +7,10 @@ namespace ZentaRia.Data.DataIntegration
     {
         TwoWays = 0,
         ReadOnly = 1,
-        WriteOnly = 2
+        WriteOnly = 2,
+        /// <summary>
+        /// Neither loaded from a row nor sent on save.
+        /// </summary>
+        None = 3
     }
 }
