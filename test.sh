@@ -3,17 +3,12 @@
 set -u
 cd "$(dirname "$0")"
 export MONO_IOMAP=all DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+. servers/servers.sh
 
-need=""
-for pkg in mono-devel libgdiplus; do
-  dpkg -s "$pkg" >/dev/null 2>&1 || need="$need $pkg"
-done
-if [ -n "$need" ]; then
-  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null || exit 1
-fi
-
+install_packages mono-devel libgdiplus vsftpd python3-aiosmtpd || exit 1
 dotnet build tests/ZentaRia.Tests -v q -nologo || exit 1
 
-dotnet test tests/ZentaRia.Tests --no-build -v q -nologo
-status=$?
-exit $status
+trap stop_servers EXIT
+start_ftp && start_smtp && start_whois taken-domain.com || exit 1
+
+dotnet test tests/ZentaRia.Tests --no-build -nologo --logger "console;verbosity=normal"

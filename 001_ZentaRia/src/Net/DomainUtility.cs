@@ -74,10 +74,10 @@ namespace ZentaRia.Net
 
             // Create a network socket to talk to the whois server via the whois protocol
             var talkWhois = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            // The socket option value is in milliseconds, so this is a 5 ms timeout. A slow server
-            // usually makes Receive throw, and the caller treats that as "no answer".
-            talkWhois.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 5);
-            talkWhois.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 5);
+            // The socket option value is in milliseconds: a 5 s timeout. A server that stays silent
+            // longer makes Receive throw, and the caller treats that as "no answer".
+            talkWhois.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 5000);
+            talkWhois.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 5000);
             talkWhois.Connect(endPoint);
 
             // Must have "\r\n" for Internic Server

@@ -150,15 +150,18 @@ namespace ZentaRia.Data.ContentObjects
             var element = StoreProvider.CreateTemp(fileId.ToString());
             using (var stream = element.OpenWrite())
             {
+                long length;
                 using (var writer = new StreamWriter(stream, contentEncoding))
                 {
                     writer.Write(content);
+                    writer.Flush();
+                    length = stream.Length;
                     writer.Close();
                 }
 
                 stream.Close();
 
-                SetContent(contentObj, fileId, stream.Length, fileName, contentType, contentEncoding);
+                SetContent(contentObj, fileId, length, fileName, contentType, contentEncoding);
             }
         }
 
@@ -220,7 +223,7 @@ namespace ZentaRia.Data.ContentObjects
         /// </returns>
         private static bool SetContent(this IContentObject contentObj, Guid fileId, long lenght, string fileName, string contentType, Encoding contentEncoding)
         {
-            if (contentObj.LastFileId.HasValue)
+            if (contentObj.FileId.HasValue)
                 contentObj.LastFileId = contentObj.FileId;
 
             contentObj.FileId = fileId;
