@@ -9,6 +9,7 @@ record, or "No match for ..."; then it closes the connection.
 """
 import socketserver
 import sys
+import time
 
 
 class WhoisHandler(socketserver.StreamRequestHandler):
@@ -19,6 +20,7 @@ class WhoisHandler(socketserver.StreamRequestHandler):
                       "   Status: clientTransferProhibited\r\n" % query.upper())
         else:
             answer = 'No match for "%s".\r\n' % query.upper()
+        time.sleep(0.1)  # a remote server's delay: a client must wait longer than a few milliseconds
         self.wfile.write(answer.encode("ascii"))
 
 
