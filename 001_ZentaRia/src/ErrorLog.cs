@@ -21,10 +21,11 @@ namespace ZentaRia
         {
             Console.WriteLine("Saving exception log...");
 
-            // CodeBase is a file URI, and Uri.LocalPath turns its directory back into a filesystem
-            // path. Logs go in a "log" folder beside the assembly.
-            var location = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            location = new Uri(location).LocalPath + "\\log\\";
+            // CodeBase is a file URI, and Uri.LocalPath turns it back into a filesystem path (the
+            // URI is read whole: Mono's GetDirectoryName folds its "///"). Logs go in a "log"
+            // folder beside the assembly.
+            var location = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+            location = location + "\\log\\";
 
             string file;
             // The lock makes directory creation and the counter safe under concurrent calls. Calls

@@ -20,6 +20,11 @@ namespace ZentaRia.RSS
             public Dictionary<string, string> SubElements;
 
             public string Value;
+
+            /// <summary>
+            /// Value is already XML (nested elements or CDATA) and is written as it is.
+            /// </summary>
+            public bool IsXml;
         }
 
         #endregion Structs
@@ -45,7 +50,7 @@ namespace ZentaRia.RSS
         {
             if (parser.Attributes == null || parser.Attributes.Count == 0)
             {
-                return string.Format("\r\n{0}<{1}>{2}</{1}>", "".PadLeft(spaces), elementName, HttpUtility.HtmlEncode(parser.Value));
+                return string.Format("\r\n{0}<{1}>{2}</{1}>", "".PadLeft(spaces), elementName, parser.IsXml ? parser.Value : HttpUtility.HtmlEncode(parser.Value));
             }
             var attribs = "";
             foreach (var key in parser.Attributes.Keys)
@@ -56,7 +61,7 @@ namespace ZentaRia.RSS
             {
                 return string.Format("\r\n{0}<{1} {2}/>", "".PadLeft(spaces), elementName, attribs.Trim());
             }
-            return string.Format("\r\n{0}<{1} {2}>{3}</{1}>", "".PadLeft(spaces), elementName, attribs.Trim(), HttpUtility.HtmlEncode(parser.Value));
+            return string.Format("\r\n{0}<{1} {2}>{3}</{1}>", "".PadLeft(spaces), elementName, attribs.Trim(), parser.IsXml ? parser.Value : HttpUtility.HtmlEncode(parser.Value));
         }
 
         static string ParseLine(string elementName, string element, int spaces)
@@ -122,7 +127,7 @@ namespace ZentaRia.RSS
         {
             if (element == null)
                 return null;
-            var parser = new ElementParser() { Value = "" };
+            var parser = new ElementParser() { Value = "", IsXml = true };
             parser.Value += ParseLine("url", element.Url, spaces + 2);
             parser.Value += ParseLine("title", element.Title, spaces + 2);
             parser.Value += ParseLine("link", element.Link, spaces + 2);
@@ -133,7 +138,7 @@ namespace ZentaRia.RSS
         {
             if (element == null)
                 return null;
-            var parser = new ElementParser() { Value = "" };
+            var parser = new ElementParser() { Value = "", IsXml = true };
             parser.Value += ParseLine("title", element.Title, spaces + 2);
             parser.Value += ParseLine("description", element.Description, spaces + 2);
             parser.Value += ParseLine("name", element.Name, spaces + 2);
@@ -188,7 +193,7 @@ namespace ZentaRia.RSS
         {
             if (element == null)
                 return null;
-            var parser = new ElementParser() { Value = "" };
+            var parser = new ElementParser() { Value = "", IsXml = true };
             foreach (var item in element)
             {
                 parser.Value += ParseLine("hour", item, spaces + 2);
@@ -200,7 +205,7 @@ namespace ZentaRia.RSS
         {
             if (element == null)
                 return null;
-            var parser = new ElementParser() { Value = "" };
+            var parser = new ElementParser() { Value = "", IsXml = true };
             foreach (var item in element)
             {
                 parser.Value += ParseLine("day", item.ToString(), spaces + 2);
@@ -248,7 +253,7 @@ namespace ZentaRia.RSS
                             imageSufix = "." + imageSufix;
                         srcImage = srcImage.Replace(extension, imageSufix + extension);
                     }
-                    file.Append(ParseLine("description", string.Format("<![CDATA[<img src=\"{1}\" alt=\"{2}\" align=\"left\" /> {0}<br clear=\"all\" /> ]]>", row.Description, srcImage, row.Title), 6));
+                    file.Append(ParseElement("description", new ElementParser() { Value = string.Format("<![CDATA[<img src=\"{1}\" alt=\"{2}\" align=\"left\" /> {0}<br clear=\"all\" /> ]]>", row.Description, srcImage, row.Title), IsXml = true }, 6));
                 }
                 else
                 {
