@@ -9,6 +9,6 @@ install_packages mono-devel libgdiplus vsftpd python3-aiosmtpd || exit 1
 dotnet build tests/ZentaRia.Tests -v q -nologo || exit 1
 
 trap stop_servers EXIT
-start_ftp && start_smtp && start_whois taken-domain.com || exit 1
+start_ftp && start_smtp && start_whois taken-domain.com && start_sql || exit 1
 
 dotnet test tests/ZentaRia.Tests --no-build -nologo --logger "console;verbosity=normal"

@@ -46,6 +46,14 @@ start_whois() { # the whois stand-in on 43; the names DomainUtility asks resolve
   wait_port 43
 }
 
+start_sql() { # the SQL Server stand-in (stubs/SqlServer) on 14330, a SQLite file per database in $ZR_RUN/sql
+  rm -rf "$ZR_RUN/sql"
+  dotnet build "$ZR_HERE/stubs/SqlServer" -c Release -v q -nologo >/dev/null || return 1
+  dotnet "$ZR_HERE/stubs/SqlServer/bin/Release/net10.0/SqlServerStandIn.dll" 14330 "$ZR_RUN/sql" &
+  ZR_PIDS+=($!)
+  wait_port 14330
+}
+
 stop_servers() {
   local pid
   for pid in "${ZR_PIDS[@]}"; do kill "$pid" 2>/dev/null; done
