@@ -109,7 +109,7 @@ namespace ZentaRia.Security
 
         public bool ContentChanged { get; set; }
 
-        [DictionaryProperty(FieldName = "data")]
+        [DictionaryProperty(FieldName = "data", Converter = typeof(EncodingConverter))]
         public Encoding ContentEncoding { get; set; }
 
         [DictionaryProperty(FieldName = "data")]
