@@ -11,4 +11,9 @@ dotnet build tests/ZentaRia.Tests -v q -nologo || exit 1
 trap stop_servers EXIT
 start_ftp && start_smtp && start_whois taken-domain.com && start_sql || exit 1
 
-dotnet test tests/ZentaRia.Tests --no-build -nologo --logger "console;verbosity=normal"
+dotnet test tests/ZentaRia.Tests --no-build -nologo --logger "console;verbosity=normal" | tee "$ZR_RUN/test.log"
+status=${PIPESTATUS[0]}
+passed=$(grep -E '^\s+Passed: +[0-9]+' "$ZR_RUN/test.log" | grep -oE '[0-9]+' | tail -1)
+failed=$(grep -E '^\s+Failed: +[0-9]+' "$ZR_RUN/test.log" | grep -oE '[0-9]+' | tail -1)
+echo "tests: ${passed:-0} passed, ${failed:-0} failed"
+exit "$status"
