@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Net.Mail;
 using System.Text;
 using ZentaRia.Data.ContentObjects;
 using ZentaRia.Data.ModuleManager;
@@ -22,29 +21,6 @@ namespace Example
             public Uri Link { get; set; }
             public string Description { get; set; }
             public DateTime? PubDate { get; set; }
-        }
-
-        public class Channel : IRssChannel
-        {
-            public IRssCategory Category { get; set; }
-            public IRssCloud Cloud { get; set; }
-            public string Copyright { get; set; }
-            public string Description { get; set; }
-            public Uri Docs { get; set; }
-            public string Generator { get; set; }
-            public IRssImage Image { get; set; }
-            public CultureInfo Language { get; set; }
-            public DateTime? LastBuildDate { get; set; }
-            public Uri Link { get; set; }
-            public MailAddress ManagingEditor { get; set; }
-            public DateTime? PubDate { get; set; }
-            public IW3cPics Rating { get; set; }
-            public IEnumerable<DayOfWeek> SkipDays { get; set; }
-            public IEnumerable<int> SkipHours { get; set; }
-            public IRssTextInput TextInput { get; set; }
-            public string Title { get; set; }
-            public long? Ttl { get; set; }
-            public MailAddress WebMaster { get; set; }
         }
 
         public static void Main()
@@ -70,7 +46,11 @@ namespace Example
                 new Post { Title = "First post", Link = new Uri("http://example.org/blog/first.html"), Description = "Hello", PubDate = new DateTime(2026, 12, 1) },
                 new Post { Title = "Second post", Link = new Uri("http://example.org/blog/second.html"), Description = "Again", PubDate = new DateTime(2026, 12, 13) }
             }).ToList();
-            var channel = new Channel { Title = "Blog", Link = new Uri("http://example.org/blog/"), Description = "The blog", Language = new CultureInfo("en-US") };
+            var channel = InterfaceObjectFactory.New<IRssChannel>();
+            channel.Title = "Blog";
+            channel.Link = new Uri("http://example.org/blog/");
+            channel.Description = "The blog";
+            channel.Language = new CultureInfo("en-US");
             var rss = RssParser.ParseXml(channel, items);
             Console.WriteLine("RSS feed:");
             Console.WriteLine(rss);

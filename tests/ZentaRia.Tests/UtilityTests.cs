@@ -13,6 +13,7 @@ using Microsoft.Win32;
 using Xunit;
 using ZentaRia.Data;
 using ZentaRia.Drawing;
+using ZentaRia.Mapper;
 using ZentaRia.Net;
 using ZentaRia.RSS;
 using ZentaRia.SEO;
@@ -24,29 +25,6 @@ namespace ZentaRia.Tests
     [Collection(WebEncoderLast.Name)]
     public class UtilityTests
     {
-        public class Channel : IRssChannel
-        {
-            public IRssCategory Category { get; set; }
-            public IRssCloud Cloud { get; set; }
-            public string Copyright { get; set; }
-            public string Description { get; set; }
-            public Uri Docs { get; set; }
-            public string Generator { get; set; }
-            public IRssImage Image { get; set; }
-            public CultureInfo Language { get; set; }
-            public DateTime? LastBuildDate { get; set; }
-            public Uri Link { get; set; }
-            public MailAddress ManagingEditor { get; set; }
-            public DateTime? PubDate { get; set; }
-            public IW3cPics Rating { get; set; }
-            public IEnumerable<DayOfWeek> SkipDays { get; set; }
-            public IEnumerable<int> SkipHours { get; set; }
-            public IRssTextInput TextInput { get; set; }
-            public string Title { get; set; }
-            public long? Ttl { get; set; }
-            public MailAddress WebMaster { get; set; }
-        }
-
         public class ItemSource
         {
             public string Title { get; set; }
@@ -67,26 +45,21 @@ namespace ZentaRia.Tests
             return items;
         }
 
-        internal static Channel NewChannel()
+        internal static IRssChannel NewChannel()
         {
-            return new Channel
-            {
-                Title = "News & views",
-                Link = new Uri("http://example.org/news/index.html"),
-                Description = "All the news",
-                Language = new CultureInfo("es-CO"),
-                Ttl = 60,
-                Image = new Image { Url = new Uri("http://example.org/logo.png"), Title = "Logo", Link = new Uri("http://example.org/") },
-                SkipHours = new[] { 1, 2 },
-                SkipDays = new[] { DayOfWeek.Sunday }
-            };
-        }
-
-        public class Image : IRssImage
-        {
-            public Uri Link { get; set; }
-            public string Title { get; set; }
-            public Uri Url { get; set; }
+            var channel = InterfaceObjectFactory.New<IRssChannel>();
+            channel.Title = "News & views";
+            channel.Link = new Uri("http://example.org/news/index.html");
+            channel.Description = "All the news";
+            channel.Language = new CultureInfo("es-CO");
+            channel.Ttl = 60;
+            channel.Image = InterfaceObjectFactory.New<IRssImage>();
+            channel.Image.Url = new Uri("http://example.org/logo.png");
+            channel.Image.Title = "Logo";
+            channel.Image.Link = new Uri("http://example.org/");
+            channel.SkipHours = new[] { 1, 2 };
+            channel.SkipDays = new[] { DayOfWeek.Sunday };
+            return channel;
         }
 
         [Fact]
@@ -164,7 +137,7 @@ namespace ZentaRia.Tests
         public void RssParserWritesTheChannelItemsAndNestedElements()
         {
             var items = Items("http://example.org/news/a.html", "http://example.org/news/b.html");
-            items[0].Enclosure = Mapper.Mapper.Map<object, IRssEnclosure>(new object());
+            items[0].Enclosure = InterfaceObjectFactory.New<IRssEnclosure>();
             items[0].Enclosure.Url = new Uri("http://example.org/img/a.jpg");
             items[0].Enclosure.Type = "image/jpeg";
 
