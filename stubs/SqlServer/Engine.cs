@@ -530,8 +530,26 @@ sealed class Engine : IDisposable
                             sql.Append("LIMIT (").Append(take).Append(") OFFSET (").Append(skip).Append(')');
                             i = only;
                             break;
-                        default: sql.Append(token.Text); break;
+                        default:
+                            sql.Append(token.Text);
+                            // A character column of CREATE TABLE ignores case, as under the collation the login announces.
+                            if (IsCharacter(token.Upper) && tokens[0].Upper == "CREATE" && tokens[1].Upper == "TABLE" && i > 1
+                                && tokens[i - 1].Kind is TokenKind.Word or TokenKind.Quoted && tokens[i - 2].Text is "(" or ",")
+                            {
+                                if (next?.Text == "(")
+                                {
+                                    var end = tokens.FindIndex(i, t => t.Text == ")");
+                                    if (tokens[i + 2].Upper != "MAX")
+                                        sql.Append('(').Append(tokens[i + 2].Text).Append(')');
+                                    i = end;
+                                }
+                                sql.Append(" COLLATE NOCASE");
+                            }
+                            break;
                     }
+                    break;
+                case TokenKind.Symbol when token.Text == "+" && (IsString(tokens, i - 1, -1, context) || IsString(tokens, i + 1, 1, context)):
+                    sql.Append("||");
                     break;
                 default:
                     if (token.Text == "(" && next?.Upper == "MAX" && i + 2 < tokens.Count && tokens[i + 2].Text == ")")
@@ -545,6 +563,50 @@ sealed class Engine : IDisposable
             sql.Append(' ');
         }
         return sql.ToString();
+    }
+
+    static bool IsCharacter(string type) => type is "CHAR" or "VARCHAR" or "NCHAR" or "NVARCHAR";
+
+    /// <summary>Whether the operand at j, read in the direction of step, is a string: a literal, a variable of a
+    /// character type or a CAST(... AS character type).</summary>
+    static bool IsString(List<Token> tokens, int j, int step, Context context)
+    {
+        if (j < 0 || j >= tokens.Count)
+            return false;
+        var token = tokens[j];
+        if (token.Kind == TokenKind.String)
+            return true;
+        if (token.Kind == TokenKind.Variable)
+            return context.Variables.TryGetValue(token.Text.ToLowerInvariant(), out var variable) && IsCharacter(variable.Type);
+        int open, close;
+        if (step < 0 && token.Text == ")")
+        {
+            close = j;
+            open = Match(tokens, j, -1);
+            if (open < 1 || tokens[open - 1].Upper != "CAST")
+                return false;
+        }
+        else if (step > 0 && token.Upper == "CAST" && tokens.ElementAtOrDefault(j + 1)?.Text == "(")
+        {
+            open = j + 1;
+            close = Match(tokens, open, 1);
+        }
+        else
+            return false;
+        var type = close < 0 ? -1 : tokens.FindLastIndex(close, close - open + 1, t => t.Upper == "AS");
+        return type >= 0 && IsCharacter(tokens[type + 1].Upper);
+    }
+
+    /// <summary>The index of the parenthesis that matches the one at i, looking in the direction of step.</summary>
+    static int Match(List<Token> tokens, int i, int step)
+    {
+        for (var depth = 0; i >= 0 && i < tokens.Count; i += step)
+        {
+            depth += tokens[i].Text == "(" ? 1 : tokens[i].Text == ")" ? -1 : 0;
+            if (depth == 0)
+                return i;
+        }
+        return -1;
     }
 
     static Dictionary<string, object> Bind(HashSet<string> names, Context context) =>
