@@ -537,12 +537,7 @@ sealed class Engine : IDisposable
                                 && tokens[i - 1].Kind is TokenKind.Word or TokenKind.Quoted && tokens[i - 2].Text is "(" or ",")
                             {
                                 if (next?.Text == "(")
-                                {
-                                    var end = tokens.FindIndex(i, t => t.Text == ")");
-                                    if (tokens[i + 2].Upper != "MAX")
-                                        sql.Append('(').Append(tokens[i + 2].Text).Append(')');
-                                    i = end;
-                                }
+                                    i = Match(tokens, i + 1, 1); // SQLite does not keep the size
                                 sql.Append(" COLLATE NOCASE");
                             }
                             break;
