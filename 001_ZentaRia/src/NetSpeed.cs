@@ -14,10 +14,9 @@ namespace ZentaRia
         public static NetSpeed Empty = new NetSpeed();
 
         /// <summary>
-        /// Set only by the constructors, so Empty and default(NetSpeed) have null here and ToString
-        /// on them throws.
+        /// Shared by every instance, Empty and default(NetSpeed) too.
         /// </summary>
-        private string[] _abrev;
+        private static readonly string[] _abrev = new string[] { "B/s", "KB/s", "MB/s", "GB/s", "TB/s" };
         private long _bytes;
         private TimeSpan _time;
 
@@ -30,7 +29,6 @@ namespace ZentaRia
         {
             _bytes = bytes;
             _time = time;
-            _abrev = new string[] { "B/s", "KB/s", "MB/s", "GB/s", "TB/s" };
         }
 
         /// <summary>

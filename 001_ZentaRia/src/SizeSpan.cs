@@ -6,7 +6,7 @@ namespace ZentaRia {
     /// Ex.: um valor de 1024Kb retornaria como 1Mb.
     /// </summary>
     public struct SizeSpan : IComparable, IComparable<SizeSpan>, IEquatable<SizeSpan> {
-        private string[] _abrev;
+        private static readonly string[] _abrev = new[] { "B", "Kb", "Mb", "Gb", "Tb" };
 
         private long _size;
         /// <summary>
@@ -14,7 +14,6 @@ namespace ZentaRia {
         /// </summary>
         public SizeSpan(long sizeInBytes) {
             _size = sizeInBytes;
-            _abrev = new[] { "B", "Kb", "Mb", "Gb", "Tb" };
         }
 
         public static implicit operator SizeSpan(int bytes) {

@@ -290,10 +290,11 @@ namespace ZentaRia.Security
                 return null;
 
 
+            // An account without a password can't be logged into with one: whoever asked first
+            // would otherwise claim it.
             if (signedUser.EncPwd.Length == 0)
             {
-                signedUser.Password = password;
-                signedUser.Save();
+                return null;
             }
             else
             {

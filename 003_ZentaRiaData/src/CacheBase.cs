@@ -43,7 +43,11 @@ namespace ZentaRia.Data
                     {
                         if (IsExpired)
                         {
-                            _value = GetValue(out _expiration);
+                            // The new expiration is set only once the new value is in place, so no
+                            // other reader takes the old value for fresh.
+                            DateTime expiration;
+                            _value = GetValue(out expiration);
+                            _expiration = expiration;
                         }
                     }
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
@@ -39,7 +40,7 @@ namespace ZentaRia.Data
         private DataLayerBase _dataLayer;
         private TimeSpan _timeout;
 
-        private static Dictionary<string, CacheStruct> _cache = new Dictionary<string, CacheStruct>();
+        private static ConcurrentDictionary<string, CacheStruct> _cache = new ConcurrentDictionary<string, CacheStruct>();
         private static object _lock = new object();
 
         private string GetKey(string commandText, params object[] parameters)
@@ -71,7 +72,7 @@ namespace ZentaRia.Data
 
             DataSet dt = null;
             // The dictionary is read here outside the lock, while other threads may be writing to
-            // it inside.
+            // it inside: a concurrent dictionary allows that.
             if (!_cache.ContainsKey(key) || _cache[key].Expiration < DateTime.Now)
             {
                 lock (_lock)
@@ -103,7 +104,8 @@ namespace ZentaRia.Data
                             {
                                 try
                                 {
-                                    dt.WriteXml(fileName);
+                                    // With its schema, so that the columns read back with their types.
+                                    dt.WriteXml(fileName, XmlWriteMode.WriteSchema);
                                 }
                                 catch { }
                             }
@@ -120,7 +122,7 @@ namespace ZentaRia.Data
                         if (_cache.ContainsKey(key))
                             _cache[key] = item;
                         else
-                            _cache.Add(key, item);
+                            _cache.TryAdd(key, item);
                     }
                 }
             }

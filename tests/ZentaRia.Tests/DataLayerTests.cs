@@ -103,6 +103,7 @@ CREATE OR ALTER PROCEDURE dbo.items_Kind @id INT AS BEGIN SELECT kind FROM dbo.i
             Assert.Equal(1L, Convert.ToInt64(layer.RunQuery("SELECT kind FROM items WHERE id = @id", true, id)));
             var query = layer.GetDataSetFromQuery("SELECT id, name FROM items WHERE name = @name AND id > @id", name, id);
             Assert.Single(query.Tables[0].Rows);
+            Assert.True(Convert.ToInt32(layer.RunQuery("INSERT INTO items (name) VALUES (@name); SELECT @@IDENTITY", true, name)) > id);
             Assert.Throws<System.Data.SqlClient.SqlException>(() => layer.RunQuery("SELECT nothing_here FROM items", true));
         }
 
@@ -146,6 +147,9 @@ CREATE OR ALTER PROCEDURE dbo.items_Kind @id INT AS BEGIN SELECT kind FROM dbo.i
             Assert.Single(new DataCache(layer, 0).GetTable("items_List", name).Rows);
             var written = Directory.GetFiles(folder).Except(before).Single();
             Assert.Contains(name, File.ReadAllText(written));
+            var reloaded = new DataSet();
+            reloaded.ReadXml(written);
+            Assert.Equal(typeof(int), reloaded.Tables[0].Columns["id"].DataType);
         }
 
         private static Dictionary<string, string> Modules(SqlDataLayer layer)

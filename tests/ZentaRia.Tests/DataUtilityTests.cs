@@ -22,6 +22,8 @@ namespace ZentaRia.Tests
             var stored = list.ConvertBack(new List<string> { "a;b", "c" }, typeof(List<string>));
             Assert.Equal(@";a\;b;c;", stored);
             Assert.Equal(new[] { "a;b", "c" }, (List<string>)list.Convert(stored, typeof(List<string>), null));
+            var folders = new List<string> { @"C:\dir\", "x" };
+            Assert.Equal(folders, (List<string>)list.Convert(list.ConvertBack(folders, typeof(List<string>)), typeof(List<string>), null));
             Assert.Empty((List<string>)list.Convert(list.ConvertBack(new List<string>(), typeof(List<string>)), typeof(List<string>), null));
             var fallback = new List<string> { "x" };
             Assert.Same(fallback, list.Convert(DBNull.Value, typeof(List<string>), fallback));
@@ -31,6 +33,7 @@ namespace ZentaRia.Tests
             var encoding = new EncodingConverter();
             Assert.Equal(Encoding.UTF8.WebName, ((Encoding)encoding.Convert(encoding.ConvertBack(Encoding.UTF8, typeof(Encoding)), typeof(Encoding), null)).WebName);
             Assert.Same(Encoding.ASCII, encoding.Convert("", typeof(Encoding), Encoding.ASCII));
+            Assert.Equal(1252, ((Encoding)encoding.Convert(encoding.ConvertBack(Encoding.GetEncoding(1252), typeof(Encoding)), typeof(Encoding), null)).CodePage);
             var mail = new MailConverter();
             var address = (MailAddress)mail.Convert(mail.ConvertBack(new MailAddress("bob@example.org", "Bob"), typeof(MailAddress)), typeof(MailAddress), null);
             Assert.Equal("Bob", address.DisplayName);
@@ -62,10 +65,12 @@ namespace ZentaRia.Tests
         {
             public int Loads;
             public TimeSpan Lifetime;
+            public Action During;
             protected override object ObtainLock { get { return this; } }
             protected override int GetValue(out DateTime expiration)
             {
                 expiration = DateTime.Now + Lifetime;
+                if (During != null) During();
                 return ++Loads;
             }
         }
@@ -81,6 +86,11 @@ namespace ZentaRia.Tests
             var shortLived = new Counter { Lifetime = TimeSpan.FromMilliseconds(-1) };
             Assert.Equal(1, shortLived.Value);
             Assert.Equal(2, shortLived.Value);
+            var loading = new Counter { Lifetime = TimeSpan.FromHours(1) };
+            var expiredWhileLoading = false;
+            loading.During = () => expiredWhileLoading = loading.IsExpired;
+            Assert.Equal(1, loading.Value);
+            Assert.True(expiredWhileLoading);
         }
 
         public class Row

@@ -12,6 +12,12 @@ namespace ZentaRia.Tests
     /// <summary>FtpClient against vsftpd on 127.0.0.1:2121 (test.sh), writable under /files.</summary>
     public class FtpTests
     {
+        private class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 5)); }
+        }
+
         private static string LocalFile(string text)
         {
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
@@ -69,6 +75,18 @@ namespace ZentaRia.Tests
             File.WriteAllText(target, "hello");
             Assert.True(client.Download(dir + "/a/copy.txt", target, false, true));
             Assert.Equal("hello ftp", File.ReadAllText(target));
+            client.Retries = 1;
+            File.WriteAllText(target, "mine");
+            Assert.False(client.Download(dir + "/a/copy.txt", new FileInfo(target)));
+            Assert.Equal("mine", File.ReadAllText(target));
+            client.Retries = 0;
+
+            Assert.True(client.Upload(new TrickleStream(Encoding.ASCII.GetBytes("read a few bytes at a time")), dir + "/a/trickle.txt"));
+            Assert.Equal(26, client.GetFileSize(dir + "/a/trickle.txt"));
+            Assert.True(client.Upload(new MemoryStream(), dir + "/a/empty.txt"));
+            var empty = target + ".empty";
+            Assert.True(client.Download(dir + "/a/empty.txt", empty));
+            Assert.True(File.Exists(empty));
 
             Assert.True(client.FtpDelete(dir + "/a/copy.txt"));
             Assert.False(client.FtpFileExists(dir + "/a/copy.txt"));

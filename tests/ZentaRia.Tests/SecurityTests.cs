@@ -48,17 +48,18 @@ namespace ZentaRia.Tests
         }
 
         [Fact]
-        public void UserWithoutPasswordGetsItOnFirstLogIn()
+        public void UserWithoutPasswordCannotLogInUntilOneIsSet()
         {
             var local = Unique();
             var user = new GardeniaIdentity { Email = local + "@example.org", Name = local };
             Assert.True(user.Save());
-            Assert.Empty(new GardeniaIdentity(user.UserGuid.Value).EncPwd);
 
+            Assert.Null(GardeniaIdentity.Validate(local, "chosen"));
+            Assert.Empty(new GardeniaIdentity(user.UserGuid.Value).EncPwd);
+            user.Password = "chosen";
+            Assert.True(user.Save());
             Assert.Equal(user.UserGuid, GardeniaIdentity.Validate(local, "chosen").UserGuid);
-            Assert.NotEmpty(new GardeniaIdentity(user.UserGuid.Value).EncPwd);
             Assert.Null(GardeniaIdentity.Validate(local, "another"));
-            Assert.NotNull(GardeniaIdentity.Validate(local, "chosen"));
         }
 
         [Fact]

@@ -66,6 +66,12 @@ namespace ZentaRia.Tests
             Assert.True(temp.Exists);
             Assert.True(main.Delete());
             Assert.False(main.Exists);
+
+            var odd = provider.CreateTemp("abc-" + id);
+            using (var writer = new StreamWriter(odd.OpenWrite()))
+                writer.Write("odd id");
+            Assert.True(odd.CopyToMain());
+            Assert.True(provider.CreateMain("abc-" + id).Exists);
         }
 
         [Fact]

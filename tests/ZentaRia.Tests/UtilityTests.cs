@@ -95,6 +95,8 @@ namespace ZentaRia.Tests
             Assert.True(new SizeSpan(10).CompareTo((SizeSpan)20) < 0);
             Assert.Equal(new SizeSpan(5), (SizeSpan)5);
             Assert.Equal(2048L, (long)new SizeSpan(2048));
+            Assert.Equal(string.Format("{0:N} B", 0), default(SizeSpan).ToString());
+            Assert.EndsWith(" B/s", NetSpeed.Empty.ToString());
 
             Assert.Equal("900 B/s", new NetSpeed(1800L, TimeSpan.FromSeconds(2)).ToString());
             Assert.Equal("2 KB/s", new NetSpeed(4096L, TimeSpan.FromSeconds(2)).ToString());
@@ -121,16 +123,23 @@ namespace ZentaRia.Tests
             var encrypted = clear + ".enc";
             var decrypted = clear + ".dec";
             File.WriteAllText(clear, "file content");
+            File.WriteAllText(encrypted, new string('x', 100));
+            File.WriteAllText(decrypted, new string('x', 100));
             Encryption.Encrypt(clear, encrypted, "pwd");
             Encryption.Decrypt(encrypted, decrypted, "pwd");
             Assert.NotEqual(File.ReadAllBytes(clear), File.ReadAllBytes(encrypted));
             Assert.Equal("file content", File.ReadAllText(decrypted));
+            Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => Encryption.Decrypt(encrypted, decrypted, "other"));
+            new FileStream(decrypted, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
             var generated = Encryption.GeneratePwd(20);
             Assert.Equal(20, generated.Length);
             Assert.True(generated.All(char.IsLetterOrDigit) && generated.All(c => c < 128));
             Assert.Equal(20, generated.Distinct().Count());
             Assert.Equal(8, Encryption.GeneratePwd().Length);
+            var longer = System.Threading.Tasks.Task.Run(() => Encryption.GeneratePwd(70));
+            Assert.True(longer.Wait(10000));
+            Assert.Equal(70, longer.Result.Length);
         }
 
         [Fact]
@@ -157,15 +166,26 @@ namespace ZentaRia.Tests
             Assert.Contains("a < b", description);
             Assert.Equal("a < b", withImage.Elements("item").Last().Element("description").Value);
             Assert.Contains("src=\"http://example.org/img/a.jpg\"", XDocument.Parse(RssParser.ParseXml(NewChannel(), items, true)).Root.Element("channel").Element("item").Element("description").Value);
+
+            items[1].Enclosure = InterfaceObjectFactory.New<IRssEnclosure>();
+            items[1].Enclosure.Url = new Uri("http://example.org/img/b?w=1&h=2");
+            items[1].Enclosure.Type = "image/png";
+            var cloudy = NewChannel();
+            cloudy.Cloud = InterfaceObjectFactory.New<IRssCloud>();
+            cloudy.Cloud.Protocol = RssCloudProtocols.XmlRpc;
+            var photo = XDocument.Parse(RssParser.ParseXml(cloudy, items, "small")).Root.Element("channel");
+            Assert.Equal("xml-rpc", photo.Element("cloud").Attribute("protocol").Value);
+            Assert.Equal("http://example.org/img/b?w=1&h=2", photo.Elements("item").Last().Element("enclosure").Attribute("url").Value);
+            Assert.Contains("src=\"http://example.org/img/b?w=1&h=2.small\"", photo.Elements("item").Last().Element("description").Value);
         }
 
         [Fact]
         public void SitemapsListTheChannelsLinksWithDates()
         {
-            var rss = RssParser.ParseXml(NewChannel(), Items("http://example.org/news/a.html", "http://example.org/other/b.html", "http://example.org/news/sub/c.html"));
+            var rss = RssParser.ParseXml(NewChannel(), Items("http://example.org/news/a.html?x=1&y=2", "http://example.org/other/b.html", "http://example.org/news/sub/c.html"));
             XNamespace old = "http://www.google.com/schemas/sitemap/0.84";
             var locs = XDocument.Parse(GoogleSitemapParser.ParseXml(rss)).Root.Elements(old + "url").Select(u => u.Element(old + "loc").Value);
-            Assert.Equal(new[] { "http://example.org/news/a.html", "http://example.org/news/sub/c.html" }, locs);
+            Assert.Equal(new[] { "http://example.org/news/a.html?x=1&y=2", "http://example.org/news/sub/c.html" }, locs);
             locs = XDocument.Parse(GoogleSitemapParser.ParseXml(rss, true)).Root.Elements(old + "url").Select(u => u.Element(old + "loc").Value);
             Assert.Equal("http://example.org/news/index.html", locs.First());
 

@@ -214,29 +214,34 @@ namespace ZentaRia.Drawing
 			
 			// A sufix such as "crop200x150" crops to exactly 200x150, and "nocrop200x150" fits
 			// inside that box. A malformed size makes Convert.ToInt32 throw.
-			if (sufix.StartsWith("crop"))
+			try
 			{
-				string[] sizes = sufix.Substring("crop".Length).Split(new char[] { 'x' });
-				imgResult = ImageUtility.ResizeImage(imgSource, Convert.ToInt32(sizes[0]), Convert.ToInt32(sizes[1]), true, bgColor, horizontalCenter, verticalCenter);
+				if (sufix.StartsWith("crop"))
+				{
+					string[] sizes = sufix.Substring("crop".Length).Split(new char[] { 'x' });
+					imgResult = ImageUtility.ResizeImage(imgSource, Convert.ToInt32(sizes[0]), Convert.ToInt32(sizes[1]), true, bgColor, horizontalCenter, verticalCenter);
+				}
+				else if (sufix.StartsWith("nocrop"))
+				{
+					string[] sizes = sufix.Substring("nocrop".Length).Split(new char[] { 'x' });
+					imgResult = ImageUtility.ResizeImage(imgSource, Convert.ToInt32(sizes[0]), Convert.ToInt32(sizes[1]), false, bgColor, horizontalCenter, verticalCenter);
+				}
+				else
+				{
+					// Any other sufix keeps the original size. The copy lets the source be disposed.
+					imgResult = new Bitmap(imgSource);
+				}
 			}
-			else if (sufix.StartsWith("nocrop"))
+			finally
 			{
-				string[] sizes = sufix.Substring("nocrop".Length).Split(new char[] { 'x' });
-				imgResult = ImageUtility.ResizeImage(imgSource, Convert.ToInt32(sizes[0]), Convert.ToInt32(sizes[1]), false, bgColor, horizontalCenter, verticalCenter);
+				imgSource.Dispose();
 			}
-			else
-			{
-				// Any other sufix keeps the original size. The copy lets the source be disposed.
-				imgResult = new Bitmap(imgSource);
-			}
-	
-			imgSource.Dispose();
 	
 			MemoryStream newStream = new MemoryStream();
-			string mimeType = MimeTypeFromImageFormat(format);
 			
 			if (format.Equals(ImageFormat.Jpeg))
 			{
+				string mimeType = MimeTypeFromImageFormat(format);
 				long quality;
 				// "icon" and images under 100 px on either side are encoded at quality 100; all
 				// others at 80.

@@ -50,6 +50,8 @@ namespace ZentaRia.Net
                     }
                     catch
                     {
+                        // A server that fails leaves the state undetermined, which counts as taken.
+                        isOk = false;
                     }
                     // _lastServer moves on after every attempt, so the next call starts at a
                     // different server. With three servers, a call that starts at 1 asks 1, 2 and
@@ -73,34 +75,41 @@ namespace ZentaRia.Net
             var endPoint = new IPEndPoint(Dns.GetHostAddresses(server)[0], 43);
 
             // Create a network socket to talk to the whois server via the whois protocol
-            var talkWhois = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            // The socket option value is in milliseconds: a 5 s timeout. A server that stays silent
-            // longer makes Receive throw, and the caller treats that as "no answer".
-            talkWhois.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 5000);
-            talkWhois.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 5000);
-            talkWhois.Connect(endPoint);
-
-            // Must have "\r\n" for Internic Server
-            talkWhois.Send(Encoding.ASCII.GetBytes(domain + "\r\n"));
-
-            // Read Answer
-            var buffer = new byte[1024];
-            var answer = new StringBuilder();
-            var reallyRead = talkWhois.Receive(buffer);
-
-            // The server ends its answer by closing the connection, so reading continues until
-            // Receive returns 0.
-            do
+            var talkWhois = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+            try
             {
-                answer.Append(Encoding.ASCII.GetString(buffer, 0, reallyRead));
-                reallyRead = talkWhois.Receive(buffer);
-            } while (reallyRead > 0);
+                // The socket option value is in milliseconds: a 5 s timeout. A server that stays silent
+                // longer makes Receive throw, and the caller treats that as "no answer".
+                talkWhois.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 5000);
+                talkWhois.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 5000);
+                talkWhois.Connect(endPoint);
 
-            talkWhois.Disconnect(false);
-            response = answer.ToString();
-            // A response containing "No match" or "Not Found" anywhere, in any case, counts as
-            // free. Any other text, including an error page, counts as registered.
-            return response.IndexOf("No match", StringComparison.CurrentCultureIgnoreCase) != -1 || response.IndexOf("Not Found", StringComparison.CurrentCultureIgnoreCase) != -1;
+                // Must have "\r\n" for Internic Server
+                talkWhois.Send(Encoding.ASCII.GetBytes(domain + "\r\n"));
+
+                // Read Answer
+                var buffer = new byte[1024];
+                var answer = new StringBuilder();
+                var reallyRead = talkWhois.Receive(buffer);
+
+                // The server ends its answer by closing the connection, so reading continues until
+                // Receive returns 0.
+                do
+                {
+                    answer.Append(Encoding.ASCII.GetString(buffer, 0, reallyRead));
+                    reallyRead = talkWhois.Receive(buffer);
+                } while (reallyRead > 0);
+
+                talkWhois.Disconnect(false);
+                response = answer.ToString();
+                // A response containing "No match" or "Not Found" anywhere, in any case, counts as
+                // free. Any other text, including an error page, counts as registered.
+                return response.IndexOf("No match", StringComparison.CurrentCultureIgnoreCase) != -1 || response.IndexOf("Not Found", StringComparison.CurrentCultureIgnoreCase) != -1;
+            }
+            finally
+            {
+                talkWhois.Close();
+            }
         }
 
         private static int _lastServer;

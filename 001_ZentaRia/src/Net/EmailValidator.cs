@@ -34,10 +34,10 @@ namespace ZentaRia.Net
 
             MxRecord[] mxRecords = GetRecords(toEmailAddress.Host);
 
-            if (mxRecords == null)
+            if (mxRecords == null || mxRecords.Length == 0)
             {
-                // GetRecords returns null only when the DNS name does not exist. Such a domain is
-                // reported as not accepted.
+                // GetRecords returns null when the DNS name does not exist, and no records when it
+                // has no mail servers. Such a domain is reported as not accepted.
                 return false;
             }
 
@@ -78,6 +78,8 @@ namespace ZentaRia.Net
                 }
                 catch
                 {
+                    // A server that can't be reached counts as a failed attempt.
+                    GetStat(record.NameExchange).AddStat(false);
                 }
                 finally
                 {
@@ -143,6 +145,8 @@ namespace ZentaRia.Net
                 }
             }
 
+            DnsRecordListFree(ptr1, 1);
+
             // Sorting uses MxRecord.CompareTo, so the lowest preference value comes first.
             lstMx.Sort();
 
@@ -174,54 +178,77 @@ namespace ZentaRia.Net
             // early and add an extra SMTP command.
             return value == null ? null : value.Replace("\r", "").Replace("\n", "");
         }
+        /// <summary>
+        /// Reads one reply: the lines of a multi-line reply carry a '-' after the code, all but its last.
+        /// </summary>
+        private static string ReadReply(StreamReader sr)
+        {
+            var line = sr.ReadLine();
+            while (line != null && line.Length > 3 && line[3] == '-')
+                line = sr.ReadLine();
+            return line;
+        }
         private static bool? WillAcceptAddress(string smtpServer, string toEmail, string localServer, string fromEmail)
         {
             var newCt = new TcpClient(smtpServer, 25);
-            var stream = newCt.GetStream();
-            var sr = new StreamReader(newCt.GetStream());
-            // Each command's reply is read as a single line. A multi-line reply would leave its
-            // extra lines to be read as the answers to the following commands.
-            if (!IsOk(sr.ReadLine()))
+            try
             {
-                // Returning null means the server's answer does not count toward the address's
-                // validity. Validate records it as a failed attempt for this server.
-                return null;
+                var stream = newCt.GetStream();
+                var sr = new StreamReader(newCt.GetStream());
+                // Each command's reply is read whole, the last line of a multi-line reply giving its code.
+                if (!IsOk(ReadReply(sr)))
+                {
+                    // Returning null means the server's answer does not count toward the address's
+                    // validity. Validate records it as a failed attempt for this server.
+                    return null;
+                }
+                var disconnect = string.Format("HELO {0}\r\n", StripLineBreaks(localServer));
+                byte[] conn = Encoding.ASCII.GetBytes(disconnect);
+                stream.Write(conn, 0, conn.Length);
+                if (!IsOk(ReadReply(sr)))
+                {
+                    return (null);
+                }
+
+                disconnect = string.Format("MAIL FROM:<{0}>\r\n", StripLineBreaks(fromEmail));
+                conn = Encoding.ASCII.GetBytes(disconnect);
+                stream.Write(conn, 0, conn.Length);
+                if (!IsOk(ReadReply(sr)))
+                {
+                    return (null);
+                }
+
+                // Try to send mail to mere server
+                disconnect = string.Format("RCPT TO:<{0}>\r\n", StripLineBreaks(toEmail));
+                conn = Encoding.ASCII.GetBytes(disconnect);
+                stream.Write(conn, 0, conn.Length);
+
+                // Read response
+                var isOk = AcceptMail(ReadReply(sr));
+
+                disconnect = "QUIT\r\n";
+                conn = Encoding.ASCII.GetBytes(disconnect);
+                stream.Write(conn, 0, conn.Length);
+                stream.Close();
+                sr.Close();
+                newCt.Close();
+                return isOk;
             }
-            var disconnect = string.Format("HELO {0}\r\n", StripLineBreaks(localServer));
-            byte[] conn = Encoding.ASCII.GetBytes(disconnect);
-            stream.Write(conn, 0, conn.Length);
-            if (!IsOk(sr.ReadLine()))
+            finally
             {
-                return (null);
+                // Also closes the connection on an early return or an I/O error.
+                newCt.Close();
             }
-
-            disconnect = string.Format("MAIL FROM:<{0}>\r\n", StripLineBreaks(fromEmail));
-            conn = Encoding.ASCII.GetBytes(disconnect);
-            stream.Write(conn, 0, conn.Length);
-            if (!IsOk(sr.ReadLine()))
-            {
-                return (null);
-            }
-
-            // Try to send mail to mere server
-            disconnect = string.Format("RCPT TO:<{0}>\r\n", StripLineBreaks(toEmail));
-            conn = Encoding.ASCII.GetBytes(disconnect);
-            stream.Write(conn, 0, conn.Length);
-
-            // Read response
-            var isOk = AcceptMail(sr.ReadLine());
-
-            disconnect = "QUIT\r\n";
-            conn = Encoding.ASCII.GetBytes(disconnect);
-            stream.Write(conn, 0, conn.Length);
-            stream.Close();
-            sr.Close();
-            newCt.Close();
-            return isOk;
         }
 
         [DllImport("dnsapi", EntryPoint = "DnsQuery_W", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true)]
         private static extern int DnsQuery([MarshalAs(UnmanagedType.VBByRefStr)] ref string pszName, QueryTypes wType, QueryOptions options, int aipServers, ref IntPtr ppQueryResults, int pReserved);
+
+        /// <summary>
+        /// Frees the records of DnsQuery; a freeType of 1 frees the whole list.
+        /// </summary>
+        [DllImport("dnsapi", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern void DnsRecordListFree(IntPtr pRecordList, int freeType);
 
         /// <summary>
         /// The field order mirrors the native DNS record header followed by the MX data, and

@@ -190,7 +190,7 @@ namespace ZentaRia.Net
             {
                 foreach (var value in ftpConfig.Split(';'))
                 {
-                    var item = value.Split('=');
+                    var item = value.Split(new[] { '=' }, 2);
                     switch (item[0].ToLower())
                     {
                         case "host":
@@ -268,6 +268,7 @@ namespace ZentaRia.Net
         public bool Download(string sourceFilename, string localFilename, bool permitOverwrite, bool append)
         {
             var fi = new FileInfo(localFilename);
+            var existed = fi.Exists;
             var retries = 0;
             // Retries is the number of extra attempts, so there are Retries + 1 tries in all. The
             // wait grows by one second per failure: 1 s, then 2 s, and so on.
@@ -275,7 +276,8 @@ namespace ZentaRia.Net
             {
                 try
                 {
-                    return Download(sourceFilename, fi, permitOverwrite, append);
+                    // A retry resumes the file that a failed attempt of this call began.
+                    return Download(sourceFilename, fi, permitOverwrite, append || (retries != 0 && !existed));
                 }
                 catch
                 {
@@ -292,14 +294,15 @@ namespace ZentaRia.Net
 
         public bool Download(string sourceFilename, FileInfo targetFI)
         {
+            var existed = targetFI.Exists;
             var retries = 0;
             while (retries <= this._retries)
             {
                 try
                 {
                     // Every retry appends, so a download resumes from the bytes already written.
-                    // The first try never overwrites an existing file.
-                    return Download(sourceFilename, targetFI, false, retries != 0);
+                    // No try overwrites or appends to a file that existed before the call.
+                    return Download(sourceFilename, targetFI, false, retries != 0 && !existed);
                 }
                 catch
                 {
@@ -340,14 +343,13 @@ namespace ZentaRia.Net
                 url = this.CurrentDirectory + sourceFilename;
             }
 
-            int offset;
+            long offset;
             if (append)
             {
                 try
                 {
-                    // The resume offset must fit in an int. A file of 2 GB or more makes the
-                    // conversion fail, and the download restarts from offset 0.
-                    offset = Convert.ToInt32(targetFI.Length);
+                    // A missing local file has no length, and the download starts from offset 0.
+                    offset = targetFI.Length;
                 }
                 catch
                 {
@@ -395,8 +397,8 @@ namespace ZentaRia.Net
                         FtpProgress.Invoke(this, new FtpProgressEventAgrs(filename, fileLength, fileProgress, FtpProgressEventAgrs.ProgressStatus.Starting, beginDate, dataTransfered));
                     }
                     // The local copy is already as long as the remote file, so nothing is written.
-                    // The response is closed unopened.
-                    if (offset >= fileLength)
+                    // The response is closed unopened. An empty remote file still makes the local one.
+                    if (offset > 0 && offset >= fileLength)
                     {
                         return true;
                     }
@@ -838,8 +840,8 @@ namespace ZentaRia.Net
             }
 
             // The remote file is already at least as long as the source, so the upload counts as
-            // done without a transfer.
-            if (offset >= contentLength)
+            // done without a transfer. An empty source still makes the remote file.
+            if (offset > 0 && offset >= contentLength)
             {
                 return true;
             }
@@ -903,7 +905,7 @@ namespace ZentaRia.Net
                         }
 
                         //We'll loop until all the bytes a sent to the FTP Server
-                        while (dataToSend == this._bufferLength)
+                        while (dataToSend > 0)
                         {
                             //Starting to Read and upload filestream 
                             dataToSend = stream.Read(data, 0, this._bufferLength);
@@ -927,8 +929,8 @@ namespace ZentaRia.Net
                     }
                     finally
                     {
-                        try { output.Close(); }
-                        catch { }
+                        // Closing completes the upload: a server's refusal then is thrown.
+                        output.Close();
                     }
                 }
             }

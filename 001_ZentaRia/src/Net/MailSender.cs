@@ -111,6 +111,11 @@ namespace ZentaRia.Net
             {
                 return false;
             }
+            finally
+            {
+                message.Dispose();
+                smtp.Dispose();
+            }
             return true;
         }
 

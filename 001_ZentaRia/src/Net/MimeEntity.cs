@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
@@ -47,7 +48,7 @@ namespace ZentaRia.Net
 
         #region Variables
 
-        static Dictionary<string, string> _types = new Dictionary<string, string>();
+        static ConcurrentDictionary<string, string> _types = new ConcurrentDictionary<string, string>();
         static object _typesLock = new object();
 
         #endregion Variables
@@ -71,7 +72,8 @@ namespace ZentaRia.Net
             if (fileTypeKey == null)
                 return Resources.Text.UnknownFileType;
             fileTypeValue = fileTypeKey.GetValue("");
-            if (fileTypeValue == null || !(fileTypeValue is string))
+            // An indirect string such as "@%SystemRoot%\system32\shell32.dll,-10151" is loaded from the library.
+            if (fileTypeValue == null || !(fileTypeValue is string) || fileTypeValue.ToString().StartsWith("@"))
             {
                 if (fileTypeValue == null || !(fileTypeValue is string))
                     return Resources.Text.UnknownFileType;
@@ -127,15 +129,17 @@ namespace ZentaRia.Net
 
                             foreach (string mimeType in extensionsMimeDataBaseKey.GetSubKeyNames())
                             {
-                                RegistryKey mimeTypeKey = extensionsKey.OpenSubKey(@"MIME\Database\Content Type\" + mimeType);
-                                if (mimeTypeKey.GetValue(@"Extension", "").ToString().ToLower() == fileExtension)
+                                using (RegistryKey mimeTypeKey = extensionsKey.OpenSubKey(@"MIME\Database\Content Type\" + mimeType))
                                 {
-                                    contentType = mimeType;
-                                    break;
+                                    if (mimeTypeKey.GetValue(@"Extension", "").ToString().ToLower() == fileExtension)
+                                    {
+                                        contentType = mimeType;
+                                        break;
+                                    }
                                 }
                             }
                         }
-                        _types.Add(fileExtension, contentType);
+                        _types.TryAdd(fileExtension, contentType);
                     }
                 }
             }

@@ -55,7 +55,7 @@ namespace ZentaRia.RSS
             var attribs = "";
             foreach (var key in parser.Attributes.Keys)
             {
-                attribs += string.Format(" {0}=\"{1}\"", key, parser.Attributes[key]);
+                attribs += string.Format(" {0}=\"{1}\"", key, HttpUtility.HtmlAttributeEncode(parser.Attributes[key]));
             }
             if (string.IsNullOrEmpty(parser.Value))
             {
@@ -100,7 +100,8 @@ namespace ZentaRia.RSS
         {
             if (!element.HasValue)
                 return null;
-            var parser = new ElementParser() { Value = element.Value.ToString("R") };
+            // "R" writes the time as it is and labels it GMT, so a local time is turned to UTC first.
+            var parser = new ElementParser() { Value = (element.Value.Kind == DateTimeKind.Local ? element.Value.ToUniversalTime() : element.Value).ToString("R") };
             return ParseElement(elementName, parser, spaces);
         }
 
@@ -155,7 +156,8 @@ namespace ZentaRia.RSS
             parser.Attributes.Add("port", element.Port.ToString());
             parser.Attributes.Add("path", element.Path);
             parser.Attributes.Add("registerProcedure", element.RegisterProcedure);
-            parser.Attributes.Add("protocol", element.Protocol.ToString());
+            // The protocol names that RSS 2.0 defines, in the order of RssCloudProtocols.
+            parser.Attributes.Add("protocol", new[] { "http-post", "xml-rpc", "soap" }[(int)element.Protocol]);
             return ParseElement(elementName, parser, spaces);
         }
 
@@ -185,7 +187,7 @@ namespace ZentaRia.RSS
                 return null;
             var parser = new ElementParser() { Value = element.Value, Attributes = new Dictionary<string, string>() };
             if (element.IsPermaLink != null)
-                parser.Attributes.Add("isPermaLink", element.IsPermaLink.Value.ToString());
+                parser.Attributes.Add("isPermaLink", element.IsPermaLink.Value ? "true" : "false");
             return ParseElement(elementName, parser, spaces);
         }
 
@@ -251,7 +253,7 @@ namespace ZentaRia.RSS
                         var extension = Path.GetExtension(srcImage);
                         if (!imageSufix.StartsWith("."))
                             imageSufix = "." + imageSufix;
-                        srcImage = srcImage.Replace(extension, imageSufix + extension);
+                        srcImage = srcImage.Substring(0, srcImage.Length - extension.Length) + imageSufix + extension;
                     }
                     file.Append(ParseElement("description", new ElementParser() { Value = string.Format("<![CDATA[<img src=\"{1}\" alt=\"{2}\" align=\"left\" /> {0}<br clear=\"all\" /> ]]>", row.Description, srcImage, row.Title), IsXml = true }, 6));
                 }

@@ -64,10 +64,10 @@ namespace ZentaRia.SEO {
                 }
                 catch { continue; }
                 // A link must start with the base URL, ignoring case, and be longer than it. So a
-                // link equal to the base URL itself is never listed.
-                if (uri.AbsoluteUri.Length > baseUrl.Length && uri.AbsoluteUri.Substring(0, baseUrl.Length).Equals(baseUrl, StringComparison.InvariantCultureIgnoreCase)) {
+                // link equal to the base URL itself is listed only as the channel link asked for.
+                if ((includeChannelLink && dr["link"].ToString() == link) || (uri.AbsoluteUri.Length > baseUrl.Length && uri.AbsoluteUri.Substring(0, baseUrl.Length).Equals(baseUrl, StringComparison.InvariantCultureIgnoreCase))) {
                     sb.AppendLine("  <url>");
-                    sb.AppendLine(string.Format("    <loc>{0}</loc>", uri.AbsoluteUri));
+                    sb.AppendLine(string.Format("    <loc>{0}</loc>", System.Security.SecurityElement.Escape(uri.AbsoluteUri)));
                     sb.AppendLine("  </url>");
                 }
             }

@@ -28,15 +28,15 @@ namespace ZentaRia.Storage {
 
         /// <summary>
         /// The directory comes from the id part before the first '-', split into two-character
-        /// segments. For example, "ab12cd-x" gives "/ab/12/cd", prefixed by FtpBaseDir when that
-        /// setting exists.
+        /// segments. For example, "ab12cd-x" gives "/ab/12/cd" and "abc-x" gives "/ab/c", prefixed by
+        /// FtpBaseDir when that setting exists.
         /// </summary>
         internal static FtpClient GetFtpClient(string id) {
             FtpClient client = FtpClient.FromAppSettings("FtpConfig");
             string dir = "";
             string sid = id.Split(new[] { '-' })[0];
             for (int i = 0; i < sid.Length; i += 2) {
-                dir += "/" + sid.Substring(i, 2);
+                dir += "/" + sid.Substring(i, Math.Min(2, sid.Length - i));
             }
             if (ConfigurationManager.AppSettings["FtpBaseDir"] != null) {
                 dir = ConfigurationManager.AppSettings["FtpBaseDir"] + dir;

@@ -217,5 +217,13 @@ namespace ZentaRia.Data.DataIntegration
       // Equality depends only on FileId.
       return FileId.Equals(other.FileId);
     }
+
+    /// <summary>
+    /// From FileId, as Equals, so that equal specs hash alike.
+    /// </summary>
+    public override int GetHashCode()
+    {
+      return FileId.GetHashCode();
+    }
   }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
 using ZentaRia.Data.DataIntegration.Converters;
@@ -9,9 +10,9 @@ namespace ZentaRia.Data.DataIntegration
   {
     /// <summary>
     /// Keyed by full type name and never cleared. A type without a parameterless constructor is
-    /// cached as null. The dictionary is not synchronized.
+    /// cached as null. Threads that resolve the same type at once keep the first converter.
     /// </summary>
-    static Dictionary<string, IValueConverter> _converters = new Dictionary<string, IValueConverter>();
+    static ConcurrentDictionary<string, IValueConverter> _converters = new ConcurrentDictionary<string, IValueConverter>();
 
     public static IValueConverter GetConverter(Type type)
     {
@@ -24,14 +25,14 @@ namespace ZentaRia.Data.DataIntegration
         ConstructorInfo ctorInfo = type.GetConstructor(privateInstance, null, new Type[0], null);
         if (ctorInfo == null)
         {
-          _converters.Add(type.FullName, null);
+          _converters.TryAdd(type.FullName, null);
         }
         else
         {
           object converter = ctorInfo.Invoke(new object[] { });
           // The cast throws if the type does not implement IValueConverter, and in that case
           // nothing is cached.
-          _converters.Add(type.FullName, (IValueConverter)converter);
+          _converters.TryAdd(type.FullName, (IValueConverter)converter);
         }
       }
 

@@ -220,7 +220,8 @@ namespace ZentaRia.Data.MsSql
         private SqlParameter[] GetEscape(string commandText)
         {
             String pattern = Regex.Escape("@");
-            Regex regex = new Regex(pattern + "\\w+");
+            // A server variable such as @@IDENTITY is not a parameter.
+            Regex regex = new Regex("(?<!@)" + pattern + "\\w+");
 
             List<string> paramlist = new List<string>();
             foreach (Match match in regex.Matches(commandText))

@@ -45,7 +45,7 @@ namespace ZentaRia.Security.Cryptography
         public static void Decrypt(string fileIn, string fileOut, string Password)
         {
 			FileStream fsIn = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-			FileStream fsOut = new FileStream(fileOut, FileMode.OpenOrCreate, FileAccess.Write);
+			FileStream fsOut = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
 			PasswordDeriveBytes pdb = new PasswordDeriveBytes(Password, new Byte[] { 0x00, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0a, 0x0b, 0x0c });
 
 			Rijndael alg = Rijndael.Create();
@@ -57,15 +57,23 @@ namespace ZentaRia.Security.Cryptography
             byte[] buffer = new byte[bufferLen];
 			
             int bytesRead;
-            do
+            try
             {
-                bytesRead = fsIn.Read(buffer, 0, bufferLen);
-                cs.Write(buffer, 0, bytesRead);
-            }
-            while (bytesRead != 0);
+                do
+                {
+                    bytesRead = fsIn.Read(buffer, 0, bufferLen);
+                    cs.Write(buffer, 0, bytesRead);
+                }
+                while (bytesRead != 0);
 
-			cs.Close();
-			fsIn.Close();
+                cs.Close();
+            }
+            finally
+            {
+                // A wrong password makes cs.Close throw before it closes the output file.
+                fsIn.Close();
+                fsOut.Close();
+            }
         }
 
         public static byte[] Encrypt(byte[] clearData, byte[] Key, byte[] IV)
@@ -107,7 +115,7 @@ namespace ZentaRia.Security.Cryptography
         public static void Encrypt(string fileIn, string fileOut, string Password)
         {
 			FileStream fsIn = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-			FileStream fsOut = new FileStream(fileOut, FileMode.OpenOrCreate, FileAccess.Write);
+			FileStream fsOut = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
 			PasswordDeriveBytes pdb = new PasswordDeriveBytes(Password, new Byte[] { 0x00, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0a, 0x0b, 0x0c });
 
 			Rijndael alg = Rijndael.Create();
@@ -121,15 +129,23 @@ namespace ZentaRia.Security.Cryptography
             byte[] buffer = new byte[bufferLen];
 			
             int bytesRead;
-            do
+            try
             {
-                bytesRead = fsIn.Read(buffer, 0, bufferLen);
-                cs.Write(buffer, 0, bytesRead);
-            }
-            while (bytesRead != 0);
+                do
+                {
+                    bytesRead = fsIn.Read(buffer, 0, bufferLen);
+                    cs.Write(buffer, 0, bytesRead);
+                }
+                while (bytesRead != 0);
 
-			cs.Close();
-			fsIn.Close();
+                cs.Close();
+            }
+            finally
+            {
+                // The files are closed on an error too.
+                fsIn.Close();
+                fsOut.Close();
+            }
         }
 
         public static string GeneratePwd()
@@ -148,8 +164,9 @@ namespace ZentaRia.Security.Cryptography
                 {
                     rng.GetBytes(randomByte);
                     Char c = (Char)randomByte[0];
+                    // Characters repeat only once all 62 have been used.
                     if ((c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z'))
-                        if (retVal.IndexOf(c) == -1) retVal += c;
+                        if (retVal.IndexOf(c) == -1 || retVal.Length >= 62) retVal += c;
                 }
             }
 

@@ -24,12 +24,13 @@ namespace ZentaRia.Data.DataIntegration.Converters
 
 
     /// <summary>
-    /// BodyName is what gets stored, and it is read back through Encoding.GetEncoding.
+    /// WebName is what gets stored, and it is read back through Encoding.GetEncoding. (BodyName
+    /// would name ISO-8859-1 for Windows-1252.)
     /// </summary>
     protected override string ConvertBack(Encoding value)
     {
       if (value != null)
-        return value.BodyName;
+        return value.WebName;
 
       return null;
     }

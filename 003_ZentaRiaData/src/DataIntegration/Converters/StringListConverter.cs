@@ -11,11 +11,13 @@ namespace ZentaRia.Data.DataIntegration.Converters
   public class StringListConverter : BaseConverter<List<string>>
   {
     /// <summary>
-    /// Stored format is ";item1;item2;", where a ';' inside an item is written as "\;". For
-    /// example, ["a;b","c"] is stored as ";a\;b;c;".
+    /// Stored format is ";item1;item2;", where a ';' inside an item is written as "\;" and a '\'
+    /// as "\\". For example, ["a;b","c\"] is stored as ";a\;b;c\\;".
     /// </summary>
     const string SEMICOLON = @"\;";
     const string TMPSEMICOLON = "$$SEMICOLON$$";
+    const string BACKSLASH = @"\\";
+    const string TMPBACKSLASH = "$$BACKSLASH$$";
 
     protected override List<string> Convert(string value, List<string> defaultValue)
     {
@@ -28,12 +30,12 @@ namespace ZentaRia.Data.DataIntegration.Converters
         return list;
       // Escaped semicolons are hidden before the split so they are not taken as separators. An
       // item that already contains the placeholder text would come back altered.
-      value = value.Replace(SEMICOLON, TMPSEMICOLON);
+      value = value.Replace(BACKSLASH, TMPBACKSLASH).Replace(SEMICOLON, TMPSEMICOLON);
       // Strips the leading and trailing separator.
       value = value.Substring(1, value.Length - 2);
       foreach (string data in value.Split(';'))
       {
-        list.Add(data.Replace(TMPSEMICOLON, ";"));
+        list.Add(data.Replace(TMPSEMICOLON, ";").Replace(TMPBACKSLASH, @"\"));
       }
       return list;
     }
@@ -51,7 +53,7 @@ namespace ZentaRia.Data.DataIntegration.Converters
       var escaped = new List<string>(value.Count);
       for(int i = 0; i < value.Count; i++)
       {
-        escaped.Add(value[i].Replace(";", SEMICOLON));
+        escaped.Add(value[i].Replace(@"\", BACKSLASH).Replace(";", SEMICOLON));
       }
 
       return string.Format(";{0};", string.Join(";", escaped));
