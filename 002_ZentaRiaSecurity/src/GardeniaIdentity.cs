@@ -300,10 +300,10 @@ namespace ZentaRia.Security
             {
                 try
                 {
-                    byte[] requestedUser = Encryption.Decrypt(signedUser.EncPwd, password);
-                    string decPassword = Encoding.UTF8.GetString(requestedUser);
+                    byte[] decryptedBytes = Encryption.Decrypt(signedUser.EncPwd, password);
+                    string decryptedEmail = Encoding.UTF8.GetString(decryptedBytes);
 
-                    if (String.IsNullOrEmpty(decPassword))
+                    if (String.IsNullOrEmpty(decryptedEmail))
                         return null;
                 }
                 catch

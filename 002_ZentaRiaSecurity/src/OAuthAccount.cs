@@ -25,16 +25,16 @@ namespace ZentaRia.Security
 
         public OAuthAccount(string provider, string userId)
         {
-            var dt = DataSource.GetRow("sec_accounts_GetByProvider", new object[] { provider, userId });
+            var row = DataSource.GetRow("sec_accounts_GetByProvider", new object[] { provider, userId });
 
-            if (dt == null)
+            if (row == null)
             {
                 this.Provider = provider;
                 this.UserId = userId;
             }
             else
             {
-                this.Reload(dt);
+                this.Reload(row);
             }
         }
         #endregion

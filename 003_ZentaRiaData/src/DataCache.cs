@@ -70,7 +70,7 @@ namespace ZentaRia.Data
         {
             string key = GetKey(commandText, parameters);
 
-            DataSet dt = null;
+            DataSet dataSet = null;
             // The dictionary is read here outside the lock, while other threads may be writing to
             // it inside: a concurrent dictionary allows that.
             if (!_cache.ContainsKey(key) || _cache[key].Expiration < DateTime.Now)
@@ -91,21 +91,21 @@ namespace ZentaRia.Data
                             {
                                 DataSet set = new DataSet();
                                 set.ReadXml(fileName);
-                                dt = set;
+                                dataSet = set;
                             }
                             catch { }
                         }
 
-                        if (dt == null)
+                        if (dataSet == null)
                         {
-                            dt = _dataLayer.GetDataSet(commandText, parameters);
+                            dataSet = _dataLayer.GetDataSet(commandText, parameters);
 
                             if (fileName != null)
                             {
                                 try
                                 {
                                     // With its schema, so that the columns read back with their types.
-                                    dt.WriteXml(fileName, XmlWriteMode.WriteSchema);
+                                    dataSet.WriteXml(fileName, XmlWriteMode.WriteSchema);
                                 }
                                 catch { }
                             }
@@ -118,7 +118,7 @@ namespace ZentaRia.Data
                         else
                             expiration = DateTime.Now.Add(_timeout);
 
-                        CacheStruct item = new CacheStruct { Data = dt, Expiration = expiration };
+                        CacheStruct item = new CacheStruct { Data = dataSet, Expiration = expiration };
                         if (_cache.ContainsKey(key))
                             _cache[key] = item;
                         else

@@ -80,32 +80,32 @@ namespace ZentaRia.Drawing
 		public static Image ResizeImage(Image origin, int maxWidth, int maxHeight, bool crop, Color bgColor, double horizontalCenter, double verticalCenter)
 		{
 			double originalRatio = (double)origin.Width / origin.Height;
-			double destinyRatio = (double)maxWidth / maxHeight;
+			double destinationRatio = (double)maxWidth / maxHeight;
 			
 			Rectangle originRect;
-			Rectangle destinyRect;
+			Rectangle destinationRect;
 			
 			if (crop)
 			{
 				originRect = new Rectangle(0, 0, origin.Width, origin.Height);
-				destinyRect = new Rectangle(0, 0, maxWidth, maxHeight);
+				destinationRect = new Rectangle(0, 0, maxWidth, maxHeight);
 				
 				// The source is taller than the target, so the full width is kept and a band of
-				// height width / destinyRatio is taken. verticalCenter runs from 0 (top) to 1
+				// height width / destinationRatio is taken. verticalCenter runs from 0 (top) to 1
 				// (bottom). For example, 800x1200 into 200x100 gives a band of 400, with 800 to
 				// spare; at 0.5 it starts at y = 400.
-				if (originalRatio < destinyRatio)
+				if (originalRatio < destinationRatio)
 				{
-					int originalTotalHeight =  Convert.ToInt32(origin.Width / destinyRatio);
+					int originalTotalHeight =  Convert.ToInt32(origin.Width / destinationRatio);
 					int originalStartY = Convert.ToInt32((origin.Height - originalTotalHeight) * verticalCenter);
-					originRect = new Rectangle(0, originalStartY, origin.Width, Convert.ToInt32(origin.Width / destinyRatio));
+					originRect = new Rectangle(0, originalStartY, origin.Width, Convert.ToInt32(origin.Width / destinationRatio));
 				}
 				// The source is wider, so the full height is kept. For example, 1600x600 into
 				// 100x100 gives a width of 600, with 1000 to spare; a horizontalCenter of 0.5
 				// starts at x = 500.
-				if (originalRatio > destinyRatio)
+				if (originalRatio > destinationRatio)
 				{
-					int originalTotalWidth = Convert.ToInt32(origin.Height * destinyRatio);
+					int originalTotalWidth = Convert.ToInt32(origin.Height * destinationRatio);
 					int originalStartX = Convert.ToInt32((origin.Width - originalTotalWidth) * horizontalCenter);
 					originRect = new Rectangle(originalStartX, 0, originalTotalWidth, origin.Height);
 				}
@@ -114,27 +114,27 @@ namespace ZentaRia.Drawing
 			{
 				// One side shrinks so the image fits the box without padding. For example, 800x400
 				// into 200x200 becomes 200x100.
-				if (originalRatio > destinyRatio)
+				if (originalRatio > destinationRatio)
 					maxHeight = Convert.ToInt32(maxWidth / originalRatio);
 	
-				if (originalRatio < destinyRatio)
+				if (originalRatio < destinationRatio)
 					maxWidth = Convert.ToInt32(maxHeight * originalRatio);
 				
 				originRect = new Rectangle(0, 0, origin.Width, origin.Height);
-				destinyRect = new Rectangle(0, 0, maxWidth, maxHeight);
+				destinationRect = new Rectangle(0, 0, maxWidth, maxHeight);
 			}
 			
 			// The 32bpp ARGB format keeps a Transparent background transparent in PNG output.
 			Bitmap result = new Bitmap(maxWidth, maxHeight, PixelFormat.Format32bppArgb);
 			result.SetResolution(origin.HorizontalResolution, origin.VerticalResolution);
 			
-			Graphics cnvs = Graphics.FromImage(result);
+			Graphics canvas = Graphics.FromImage(result);
 			// Clearing before drawing fills transparent source pixels with bgColor.
-			cnvs.Clear(bgColor);
-			cnvs.InterpolationMode = InterpolationMode.HighQualityBicubic;
-			cnvs.CompositingQuality = CompositingQuality.HighQuality;
-			cnvs.DrawImage(origin, destinyRect, originRect, GraphicsUnit.Pixel);
-			cnvs.Dispose();
+			canvas.Clear(bgColor);
+			canvas.InterpolationMode = InterpolationMode.HighQualityBicubic;
+			canvas.CompositingQuality = CompositingQuality.HighQuality;
+			canvas.DrawImage(origin, destinationRect, originRect, GraphicsUnit.Pixel);
+			canvas.Dispose();
 			
 			return result;
 		}

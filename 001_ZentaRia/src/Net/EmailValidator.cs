@@ -106,8 +106,8 @@ namespace ZentaRia.Net
 
         private static MxRecord[] GetRecords(string domainName)
         {
-            var ptr1 = IntPtr.Zero;
-            var ptr2 = IntPtr.Zero;
+            var queryResults = IntPtr.Zero;
+            var recordPointer = IntPtr.Zero;
 
             if (Environment.OSVersion.Platform != PlatformID.Win32NT)
             {
@@ -117,7 +117,7 @@ namespace ZentaRia.Net
             ApiMXRecord dnsMx;
             var lstMx = new List<MxRecord>();
             // The DNS cache is bypassed, so every call makes a fresh MX query.
-            var result = DnsQuery(ref domainName, QueryTypes.DNS_TYPE_MX, QueryOptions.DNS_QUERY_BYPASS_CACHE, 0, ref ptr1, 0);
+            var result = DnsQuery(ref domainName, QueryTypes.DNS_TYPE_MX, QueryOptions.DNS_QUERY_BYPASS_CACHE, 0, ref queryResults, 0);
             if (result != 0)
             {
                 // This status is returned when the queried name does not exist.
@@ -129,9 +129,9 @@ namespace ZentaRia.Net
                 throw new Win32Exception(result);
             }
 
-            for (ptr2 = ptr1; !ptr2.Equals(IntPtr.Zero); ptr2 = dnsMx.pNext)
+            for (recordPointer = queryResults; !recordPointer.Equals(IntPtr.Zero); recordPointer = dnsMx.pNext)
             {
-                dnsMx = (ApiMXRecord)Marshal.PtrToStructure(ptr2, typeof(ApiMXRecord));
+                dnsMx = (ApiMXRecord)Marshal.PtrToStructure(recordPointer, typeof(ApiMXRecord));
                 // Type 15 is MX. Other records in the chain, such as CNAMEs, are skipped.
                 if (dnsMx.wType == 15)
                 {
@@ -145,7 +145,7 @@ namespace ZentaRia.Net
                 }
             }
 
-            DnsRecordListFree(ptr1, 1);
+            DnsRecordListFree(queryResults, 1);
 
             // Sorting uses MxRecord.CompareTo, so the lowest preference value comes first.
             lstMx.Sort();
@@ -190,11 +190,11 @@ namespace ZentaRia.Net
         }
         private static bool? WillAcceptAddress(string smtpServer, string toEmail, string localServer, string fromEmail)
         {
-            var newCt = new TcpClient(smtpServer, 25);
+            var client = new TcpClient(smtpServer, 25);
             try
             {
-                var stream = newCt.GetStream();
-                var sr = new StreamReader(newCt.GetStream());
+                var stream = client.GetStream();
+                var sr = new StreamReader(client.GetStream());
                 // Each command's reply is read whole, the last line of a multi-line reply giving its code.
                 if (!IsOk(ReadReply(sr)))
                 {
@@ -202,42 +202,42 @@ namespace ZentaRia.Net
                     // validity. Validate records it as a failed attempt for this server.
                     return null;
                 }
-                var disconnect = string.Format("HELO {0}\r\n", StripLineBreaks(localServer));
-                byte[] conn = Encoding.ASCII.GetBytes(disconnect);
-                stream.Write(conn, 0, conn.Length);
+                var command = string.Format("HELO {0}\r\n", StripLineBreaks(localServer));
+                byte[] commandBytes = Encoding.ASCII.GetBytes(command);
+                stream.Write(commandBytes, 0, commandBytes.Length);
                 if (!IsOk(ReadReply(sr)))
                 {
                     return (null);
                 }
 
-                disconnect = string.Format("MAIL FROM:<{0}>\r\n", StripLineBreaks(fromEmail));
-                conn = Encoding.ASCII.GetBytes(disconnect);
-                stream.Write(conn, 0, conn.Length);
+                command = string.Format("MAIL FROM:<{0}>\r\n", StripLineBreaks(fromEmail));
+                commandBytes = Encoding.ASCII.GetBytes(command);
+                stream.Write(commandBytes, 0, commandBytes.Length);
                 if (!IsOk(ReadReply(sr)))
                 {
                     return (null);
                 }
 
                 // Try to send mail to mere server
-                disconnect = string.Format("RCPT TO:<{0}>\r\n", StripLineBreaks(toEmail));
-                conn = Encoding.ASCII.GetBytes(disconnect);
-                stream.Write(conn, 0, conn.Length);
+                command = string.Format("RCPT TO:<{0}>\r\n", StripLineBreaks(toEmail));
+                commandBytes = Encoding.ASCII.GetBytes(command);
+                stream.Write(commandBytes, 0, commandBytes.Length);
 
                 // Read response
                 var isOk = AcceptMail(ReadReply(sr));
 
-                disconnect = "QUIT\r\n";
-                conn = Encoding.ASCII.GetBytes(disconnect);
-                stream.Write(conn, 0, conn.Length);
+                command = "QUIT\r\n";
+                commandBytes = Encoding.ASCII.GetBytes(command);
+                stream.Write(commandBytes, 0, commandBytes.Length);
                 stream.Close();
                 sr.Close();
-                newCt.Close();
+                client.Close();
                 return isOk;
             }
             finally
             {
                 // Also closes the connection on an early return or an I/O error.
-                newCt.Close();
+                client.Close();
             }
         }
 

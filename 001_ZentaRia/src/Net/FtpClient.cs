@@ -636,11 +636,11 @@ namespace ZentaRia.Net
         }
         public FtpFileInfo[] ListDirectoryDetail(string directory)
         {
-            var techNetwork = GetRequest(GetDirectory(directory));
+            var request = GetRequest(GetDirectory(directory));
 
-            techNetwork.Method = WebRequestMethods.Ftp.ListDirectoryDetails;
+            request.Method = WebRequestMethods.Ftp.ListDirectoryDetails;
 
-            string str = this.GetStringResponse(techNetwork);
+            string str = this.GetStringResponse(request);
 
             //replace CRLF to CR, remove last instance
             str = str.Replace("\r\n", "\r").TrimEnd('\r');
@@ -765,11 +765,11 @@ namespace ZentaRia.Net
         }
         private FtpWebRequest GetRequest(string url)
         {
-            var reqFiles = (FtpWebRequest) WebRequest.Create(url);
-            reqFiles.Credentials = this.GetCredentials();
+            var request = (FtpWebRequest) WebRequest.Create(url);
+            request.Credentials = this.GetCredentials();
             // KeepAlive is off, so every request opens and closes its own control connection.
-            reqFiles.KeepAlive = false;
-            return reqFiles;
+            request.KeepAlive = false;
+            return request;
         }
         private long GetSize(FtpWebRequest ftp)
         {

@@ -25,10 +25,10 @@ namespace ZentaRia.Storage {
         public IStoreProvider Provider { get; private set; }
 
         private void Run() {
-            AggregateCatalog cat = new AggregateCatalog();
+            AggregateCatalog catalog = new AggregateCatalog();
             // Providers come from this assembly plus every *.StoreProvider.dll in the base
             // directory and its bin subfolder.
-            cat.Catalogs.Add(new AssemblyCatalog(this.GetType().Assembly));
+            catalog.Catalogs.Add(new AssemblyCatalog(this.GetType().Assembly));
             string path = AppDomain.CurrentDomain.BaseDirectory;
             List<string> files = new List<string>(Directory.GetFiles(path, "*.StoreProvider.dll"));
             path = Path.Combine(path, "bin");
@@ -38,10 +38,10 @@ namespace ZentaRia.Storage {
             foreach (string fileName in files) {
                 // LoadFrom loads each plug-in into this AppDomain, where it stays for the process
                 // lifetime.
-                var ass = Assembly.LoadFrom(fileName);
-                cat.Catalogs.Add(new AssemblyCatalog(ass));
+                var assembly = Assembly.LoadFrom(fileName);
+                catalog.Catalogs.Add(new AssemblyCatalog(assembly));
             }
-            var container = new CompositionContainer(cat);
+            var container = new CompositionContainer(catalog);
             container.ComposeParts(this);
             // The lowest Relevance wins. Provider is null when nothing exports IStoreProvider.
             Provider = StoreProviders.OrderBy(p => p.Relevance).FirstOrDefault();

@@ -64,7 +64,7 @@ namespace ZentaRia.Data.DataIntegration
         {
             get
             {
-                Dictionary<string, object> Fields = new Dictionary<string, object>();
+                Dictionary<string, object> fields = new Dictionary<string, object>();
 
                 Type t = this.GetType();
                 IntegrationPropertyAttribute propertyAtt;
@@ -83,15 +83,15 @@ namespace ZentaRia.Data.DataIntegration
                         if (propertyAtt.ValueConverter != null)
                             value = propertyAtt.ValueConverter.ConvertBack(value, p.PropertyType);
                         // Two properties that map to the same lower-cased name make Add throw.
-                        Fields.Add(fieldName.ToLower(), value);
+                        fields.Add(fieldName.ToLower(), value);
                     }
                 }
 
                 Dictionary<string, string> dics = GetDictionaries();
-                foreach (string fieldName2 in dics.Keys)
-                    Fields.Add(fieldName2, dics[fieldName2]);
+                foreach (string dictionaryField in dics.Keys)
+                    fields.Add(dictionaryField, dics[dictionaryField]);
 
-                return Fields;
+                return fields;
             }
         }
 
@@ -364,13 +364,13 @@ namespace ZentaRia.Data.DataIntegration
                         DicSource[propertyAtt.FieldName].Add(p.Name, value);
                 }
             }
-            Dictionary<string, string> Result = new Dictionary<string, string>();
-            JavaScriptSerializer jsz = new JavaScriptSerializer();
+            Dictionary<string, string> result = new Dictionary<string, string>();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
             foreach (string fieldName in DicSource.Keys)
             {
-                Result.Add(fieldName, jsz.Serialize(DicSource[fieldName]));
+                result.Add(fieldName, serializer.Serialize(DicSource[fieldName]));
             }
-            return Result;
+            return result;
         }
 
         /// <summary>
@@ -380,7 +380,7 @@ namespace ZentaRia.Data.DataIntegration
         private void LoadDictionaries(DataRow row)
         {
             Type type = GetType();
-            JavaScriptSerializer jsz = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
             DicSource = new Dictionary<string, Dictionary<string, object>>();
 
             DictionaryPropertyAttribute propertyAtt;
@@ -401,7 +401,7 @@ namespace ZentaRia.Data.DataIntegration
                         if (string.IsNullOrEmpty(json))
                             DicSource.Add(propertyAtt.FieldName, new Dictionary<string, object>());
                         else
-                            DicSource.Add(propertyAtt.FieldName, jsz.Deserialize<Dictionary<string, object>>(json));
+                            DicSource.Add(propertyAtt.FieldName, serializer.Deserialize<Dictionary<string, object>>(json));
                     }
 
                     dic = DicSource[propertyAtt.FieldName];

@@ -20,9 +20,9 @@ namespace ZentaRia.Data.DataIntegration
         return null;
       if (!_converters.ContainsKey(type.FullName))
       {
-        BindingFlags privateInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         // Non-public constructors are accepted as well.
-        ConstructorInfo ctorInfo = type.GetConstructor(privateInstance, null, new Type[0], null);
+        ConstructorInfo ctorInfo = type.GetConstructor(flags, null, new Type[0], null);
         if (ctorInfo == null)
         {
           _converters.TryAdd(type.FullName, null);

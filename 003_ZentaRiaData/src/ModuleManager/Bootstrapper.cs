@@ -16,7 +16,7 @@ namespace ZentaRia.Data.ModuleManager
   public class Bootstrapper
   {
     /// <summary>
-    /// 6bejecuta el proceso de ugrade de módulos
+    /// Ejecuta el proceso de upgrade de módulos
     /// </summary>
     public void Run()
     {
@@ -40,11 +40,11 @@ namespace ZentaRia.Data.ModuleManager
       }
 
       // por cada ensable obtiene la infromacion y lo agrega al catalogo
-      foreach (string assembly in moduleAssemblies)
+      foreach (string assemblyFile in moduleAssemblies)
       {
         // Loading a file that is not a valid assembly throws and stops the whole run.
-        Assembly ass = Assembly.LoadFrom(assembly);
-        catalog.Catalogs.Add(new AssemblyCatalog(ass));
+        Assembly assembly = Assembly.LoadFrom(assemblyFile);
+        catalog.Catalogs.Add(new AssemblyCatalog(assembly));
       }
 
       // crea un contexto con el catalogo de ensambles
@@ -107,9 +107,9 @@ namespace ZentaRia.Data.ModuleManager
     /// </summary>
     static void CreateModuleManager()
     {
-      var mngr = new ModuleManagerDataModule();
+      var manager = new ModuleManagerDataModule();
       // The result is ignored. If this fails, the later Module loads fail too.
-      ExecuteScript(mngr.GetCompleteScript());
+      ExecuteScript(manager.GetCompleteScript());
     }
 
     /// <summary>
