@@ -329,9 +329,7 @@ namespace ZentaRia.Security
             }
             else
             {
-                var ctor = constructor;
-                var parameters = new object[] { signedUser.UserGuid.Value };
-                return ctor.Invoke(parameters) as T;
+                return constructor.Invoke(new object[] { signedUser.UserGuid.Value }) as T;
             }
         }
 

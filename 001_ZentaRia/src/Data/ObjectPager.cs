@@ -67,7 +67,7 @@ namespace ZentaRia.Data
 			// Ceiling of count / pageSize. For example, 25 items with size 10 give floor(24 / 10)
 			// + 1 = 3, and 0 items give floor(-0.1) + 1 = 0. A pageSize of 0 makes Convert.ToInt32
 			// throw OverflowException.
-			get { return Convert.ToInt32(Math.Floor((double)(_count - 1) / (double)_pageSize)) + 1; }
+			get { return Convert.ToInt32(Math.Floor((double)(_count - 1) / _pageSize)) + 1; }
 		}
 	
 		/// <summary>

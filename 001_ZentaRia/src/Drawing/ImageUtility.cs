@@ -46,9 +46,7 @@ namespace ZentaRia.Drawing
 			if (format.Equals(ImageFormat.Png))
 				return MIME_PNG;
 			
-			{
-				throw new ArgumentException("Unsupported  image format '" + format + "'", "format");
-			}
+			throw new ArgumentException("Unsupported  image format '" + format + "'", "format");
 		}
 		
 		/// <summary>

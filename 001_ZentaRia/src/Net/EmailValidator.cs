@@ -150,7 +150,7 @@ namespace ZentaRia.Net
             // Sorting uses MxRecord.CompareTo, so the lowest preference value comes first.
             lstMx.Sort();
 
-            return (lstMx.ToArray());
+            return lstMx.ToArray();
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace ZentaRia.Net
                 stream.Write(commandBytes, 0, commandBytes.Length);
                 if (!IsOk(ReadReply(sr)))
                 {
-                    return (null);
+                    return null;
                 }
 
                 command = string.Format("MAIL FROM:<{0}>\r\n", StripLineBreaks(fromEmail));
@@ -215,7 +215,7 @@ namespace ZentaRia.Net
                 stream.Write(commandBytes, 0, commandBytes.Length);
                 if (!IsOk(ReadReply(sr)))
                 {
-                    return (null);
+                    return null;
                 }
 
                 // Try to send mail to mere server
@@ -276,14 +276,14 @@ namespace ZentaRia.Net
             public int CompareTo(MxRecord other)
             {
                 // Priorities come from 16-bit values, so this subtraction cannot overflow.
-                return (this.Priority - other.Priority);
+                return this.Priority - other.Priority;
             }
 
             #region IComparable Members
 
             public int CompareTo(object obj)
             {
-                return (this.CompareTo(((MxRecord)obj)));
+                return this.CompareTo((MxRecord)obj);
             }
 
             #endregion
@@ -338,7 +338,7 @@ namespace ZentaRia.Net
                         return true;
                     }
 
-                    var lastCheck = _checks.Keys.Cast<DateTime>().OrderByDescending((d) => d).First();
+                    var lastCheck = _checks.Keys.OrderByDescending((d) => d).First();
                     return lastCheck < DateTime.Now.AddHours(-1);
                 }
             }
@@ -353,7 +353,7 @@ namespace ZentaRia.Net
                         return 100;
                     }
 
-                    var total = (float)_checks.Values.Cast<bool>().Where((b) => b).Count();
+                    var total = (float)_checks.Values.Where((b) => b).Count();
                     return total / this._checks.Count * 100;
                 }
             }
@@ -371,7 +371,7 @@ namespace ZentaRia.Net
                 // Only the latest 20 attempts are kept. The oldest is dropped first.
                 while (_checks.Count > 20)
                 {
-                    DateTime firstCheck = _checks.Keys.Cast<DateTime>().OrderBy((d) => d).First();
+                    DateTime firstCheck = _checks.Keys.OrderBy((d) => d).First();
                     this._checks.Remove(firstCheck);
                 }
             }

@@ -41,7 +41,7 @@ namespace ZentaRia.Net
             /// Downloads use Int64.MaxValue when the size is unknown, so the percentage stays near
             /// 0. A length of 0 gives NaN.
             /// </summary>
-            public float PercentComplete { get { return Convert.ToSingle((double)_fileProgress / (double)_fileLength) * 100; } }
+            public float PercentComplete { get { return Convert.ToSingle((double)_fileProgress / _fileLength) * 100; } }
             /// <summary>
             /// The speed covers only the bytes moved in this attempt, measured against the time
             /// since the attempt started.
@@ -383,7 +383,7 @@ namespace ZentaRia.Net
                     long fileLength;
                     try
                     {
-                        fileLength = (GetFileSize(sourceFilename));
+                        fileLength = GetFileSize(sourceFilename);
                     }
                     catch
                     {
@@ -403,7 +403,7 @@ namespace ZentaRia.Net
                         return true;
                     }
 
-                    using (System.IO.FileStream fs = targetFI.Open(append ? FileMode.Append : FileMode.Create, FileAccess.Write))
+                    using (FileStream fs = targetFI.Open(append ? FileMode.Append : FileMode.Create, FileAccess.Write))
                     {
                         try
                         {
@@ -586,8 +586,7 @@ namespace ZentaRia.Net
             // The size is read with a second GetResponse on the same request. Any error from the
             // server surfaces on the first call.
             GetStringResponse(request);
-            var size = this.GetSize(request);
-            return size;
+            return this.GetSize(request);
         }
 
         public FtpFileInfo[] ListDirectories()

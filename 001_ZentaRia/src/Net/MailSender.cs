@@ -82,8 +82,7 @@ namespace ZentaRia.Net
 
         public bool SendMail(MailAddress from, MailAddress[] to, string subject, string body, bool isHtml)
         {
-            MailMessage message;
-            message = new MailMessage();
+            var message = new MailMessage();
             message.From = from;
             foreach (var address in to)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Security.Permissions;
 using System.Text;
 using Microsoft.Win32;
 using System.IO;
@@ -115,7 +114,6 @@ namespace ZentaRia.Net
                 {
                     if (!_types.ContainsKey(fileExtension))
                     {
-                        RegistryPermission registryPermission = new RegistryPermission(RegistryPermissionAccess.Read, @"\\HKEY_CLASSES_ROOT");
                         RegistryKey extensionsKey = Registry.ClassesRoot;
                         string contentType = defaultType;
                         RegistryKey fileExtensionKey = extensionsKey.OpenSubKey(fileExtension);

@@ -239,9 +239,8 @@ namespace ZentaRia.RSS
             file.Append(ParseLine("skipHours", channel.SkipHours, 4));
             file.Append(ParseLine("skipDays", channel.SkipDays, 4));
             file.AppendLine();
-            foreach (var item in items)
+            foreach (var row in items)
             {
-                var row = (IRssItem)item;
                 file.AppendLine(@"    <item>");
                 file.Append(ParseLine("title", row.Title, 6));
                 file.Append(ParseLine("link", row.Link, 6));

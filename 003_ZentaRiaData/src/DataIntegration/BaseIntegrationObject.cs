@@ -318,10 +318,8 @@ namespace ZentaRia.Data.DataIntegration
         private string GenerateFieldName(string propertyName)
         {
             string fieldName = "";
-            char c;
-            foreach (char i in propertyName)
+            foreach (char c in propertyName)
             {
-                c = i;
                 if (char.IsUpper(c))
                 {
                     if (fieldName != "")

@@ -77,7 +77,7 @@ namespace ZentaRia.Data.MsSql
             }
 
             expiration = DateTime.Now.AddMinutes(_ttl);
-            return paramlist.ToArray(); ;
+            return paramlist.ToArray();
         }
     }
 }
