@@ -132,8 +132,8 @@ namespace ZentaRia.Net
             for (recordPointer = queryResults; !recordPointer.Equals(IntPtr.Zero); recordPointer = dnsMx.pNext)
             {
                 dnsMx = (ApiMXRecord)Marshal.PtrToStructure(recordPointer, typeof(ApiMXRecord));
-                // Type 15 is MX. Other records in the chain, such as CNAMEs, are skipped.
-                if (dnsMx.wType == 15)
+                // Other records in the chain, such as CNAMEs, are skipped.
+                if (dnsMx.wType == (short)QueryTypes.DNS_TYPE_MX)
                 {
                     var mx = new MxRecord
                     {
